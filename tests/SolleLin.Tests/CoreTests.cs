@@ -15,8 +15,12 @@ namespace SolleLin.Tests
         [Fact]
         public void PreviewWritesThePngOfTheWindow()
         {
-            Size expected;
-            using (Launcher form = new Launcher(true)) { form.ClientSize = new Size(1440, 810); expected = form.Size; }
+            Size expected = Size.Empty;
+            using (ManualResetEventSlim measured = new ManualResetEventSlim())
+            {
+                TestEnv.OnUi(() => { using (Launcher form = new Launcher(true)) { form.ClientSize = new Size(1440, 810); expected = form.Size; } measured.Set(); });
+                measured.Wait();
+            }
             string shot = Path.Combine(TestEnv.NewFolder(), "shot.png");
             Assert.Equal(0, TestEnv.Run("SolleLin.exe", "--preview", shot, "1.5", "en"));
             using (Bitmap image = new Bitmap(shot)) Assert.Equal(expected, image.Size);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
@@ -17,6 +18,7 @@ namespace SolleLin.Tests
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         public static readonly RSACryptoServiceProvider Key = new RSACryptoServiceProvider(2048);
         public static readonly string PublicKey = Key.ToXmlString(false);
+        static readonly BlockingCollection<Action> ui = UiThread();
         static readonly string top = Path.Combine(Path.GetTempPath(), "sollelin-test-" + Guid.NewGuid().ToString("N"));
 
         static TestEnv()
@@ -28,6 +30,21 @@ namespace SolleLin.Tests
         }
 
         public static void Init() { }
+
+        /// <summary>
+        /// Every window of the tests runs on one STA thread, in turn: Mono posts each await's
+        /// continuation to the thread that made the first control.
+        /// </summary>
+        public static void OnUi(Action action) { ui.Add(action); }
+
+        static BlockingCollection<Action> UiThread()
+        {
+            BlockingCollection<Action> actions = new BlockingCollection<Action>();
+            Thread thread = new Thread(() => { foreach (Action action in actions.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return actions;
+        }
 
         public static string NewFolder()
         {
