@@ -27,7 +27,7 @@ namespace SolleLin.Tests
             using (ManualResetEventSlim created = new ManualResetEventSlim())
             {
                 TestEnv.OnUi(() => { form = new Launcher(false); created.Set(); Application.Run(form); closed.Set(); });
-                created.Wait();
+                Assert.True(created.Wait(20000));
             }
             try { Until(() => Field<Label>("status").Text == UpToDate && Field<Button>("play").Enabled); }
             catch { Dispose(); throw; }
@@ -76,8 +76,10 @@ namespace SolleLin.Tests
             Do(() => { user.Text = "ab"; pass.Text = "gizli1"; Field<Button>("play").PerformClick(); });
             Assert.StartsWith("Ad: 3–16", On(() => Field<Label>("status").Text));
             Assert.Equal(before, logs());
-            Do(() => { user.Text = "oyuncu"; pass.Text = "gizli1"; Field<Button>("play").PerformClick(); });
+            bool hidden = false;
+            Do(() => { form.VisibleChanged += (s, e) => hidden |= !form.Visible; user.Text = "oyuncu"; pass.Text = "gizli1"; Field<Button>("play").PerformClick(); });
             Until(() => form.Visible && Field<Label>("status").Text == Ready);
+            Assert.True(hidden);
             string log = new DirectoryInfo(Core.LogDir).GetFiles().OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
             string resource = Path.Combine(game, "Resource");
             Assert.Equal(new[] { "--res", resource, "--datadir", resource, "--login", "127.0.0.1", "oyuncu", "gizli1", "--lobbyui", "--roommap", "421", "--netlog", log }, File.ReadAllLines(log));
@@ -99,7 +101,8 @@ namespace SolleLin.Tests
                 boxes[2].SelectedIndex = 1;
                 dialog.BeginInvoke((Action)(() => dialog.Controls.OfType<AccentButton>().Single().PerformClick()));
             });
-            Until(() => Field<Button>("play").Text == "PLAY" && Application.OpenForms.Count == 1);
+            // Saving re-localizes and runs the startup check again, which enables Play once more.
+            Until(() => Field<Label>("status").Text == "Your game is up to date." && Field<Button>("play").Enabled && Field<Button>("play").Text == "PLAY");
             Preferences saved = Core.Load(TestEnv.Bin);
             Assert.Equal(new object[] { game, "en", 1024, 768, false }, new object[] { saved.GameDir, saved.Language, saved.Width, saved.Height, saved.Fullscreen });
             Assert.Equal("display_mode=0\r\nwidth=1024\r\nheight=768\r\n", File.ReadAllText(Path.Combine(game, "ayarlar.ini")));
