@@ -8,6 +8,7 @@ using Xunit;
 
 namespace SolleLin.Tests
 {
+    [Collection("SolleLin")]
     public class CoreTests
     {
         public CoreTests() { TestEnv.Init(); }

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace SolleLin.Tests
 {
+    [Collection("SolleLin")]
     public class PatchTests
     {
         readonly string release = TestEnv.Release("3.0", TestEnv.Pe(true)), root = TestEnv.NewFolder();

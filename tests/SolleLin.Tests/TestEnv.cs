@@ -8,10 +8,20 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace SolleLin.Tests
 {
+    /// <summary>
+    /// One collection for every test class: they share Core's settings, its cache and the patch port, so
+    /// they run one at a time, and the temporary folder goes when all have run.
+    /// </summary>
+    [CollectionDefinition("SolleLin")]
+    public class SolleLinCollection : ICollectionFixture<TemporaryFolder> { }
+
+    public sealed class TemporaryFolder : IDisposable
+    {
+        public void Dispose() { Directory.Delete(TestEnv.Top, true); }
+    }
+
     /// <summary>Shared setup: a private settings and log folder, temporary folders, releases signed with a test key.</summary>
     static class TestEnv
     {
@@ -19,13 +29,13 @@ namespace SolleLin.Tests
         public static readonly RSACryptoServiceProvider Key = new RSACryptoServiceProvider(2048);
         public static readonly string PublicKey = Key.ToXmlString(false);
         static readonly BlockingCollection<Action> ui = UiThread();
-        static readonly string top = Path.Combine(Path.GetTempPath(), "sollelin-test-" + Guid.NewGuid().ToString("N"));
+        public static readonly string Top = Path.Combine(Path.GetTempPath(), "sollelin-test-" + Guid.NewGuid().ToString("N"));
 
         static TestEnv()
         {
             // Settings, hash cache and game logs go to a fresh folder, before any Core call.
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(top, "config"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(top, "data"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Top, "config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Top, "data"));
             Core.RetryDelay = 5;
         }
 
@@ -48,7 +58,7 @@ namespace SolleLin.Tests
 
         public static string NewFolder()
         {
-            string folder = Path.Combine(top, Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Top, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }

@@ -10,6 +10,7 @@ using Xunit;
 namespace SolleLin.Tests
 {
     /// <summary>The real Launcher, run by Application.Run on the tests' STA thread under Xvfb, against the patch stand-in and an installed release holding the stand-in game.</summary>
+    [Collection("SolleLin")]
     public class WindowTests : IDisposable
     {
         const string UpToDate = "Oyun dosyaları güncel.", Ready = "Oynamaya hazır. Hesabınla giriş yap.";
