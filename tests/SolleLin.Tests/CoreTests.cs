@@ -69,11 +69,10 @@ namespace SolleLin.Tests
                 new PatchFile { path = "data/b.bin", size = 4, sha256 = new string('b', 64) } } };
         }
 
-        static string Message(Func<Manifest, string> text, Action<Manifest> change)
+        /// <summary>Signs the sample, changes it afterwards, and returns why ParseManifest refuses it.</summary>
+        static string Message(Action<Manifest> change)
         {
-            Manifest m = Sample();
-            string json = text(m);
-            Manifest changed = Core.Json.Deserialize<Manifest>(json);
+            Manifest changed = Core.Json.Deserialize<Manifest>(TestEnv.Sign(Sample()));
             change(changed);
             return Assert.Throws<IOException>(() => Core.ParseManifest(Core.Json.Serialize(changed), "/oyun", TestEnv.PublicKey)).Message;
         }
@@ -84,12 +83,12 @@ namespace SolleLin.Tests
             Manifest good = Core.ParseManifest(TestEnv.Sign(Sample()), "/oyun", TestEnv.PublicKey);
             Assert.Equal("2.1", good.version);
             Assert.Equal("data/b.bin", good.files[1].path);
-            Assert.Equal("Invalid signature", Message(TestEnv.Sign, m => m.files[0].size = 4));
-            Assert.Equal("Invalid signature", Message(TestEnv.Sign, m => m.files[1].sha256 = new string('c', 64)));
-            Assert.Equal("Invalid signature", Message(TestEnv.Sign, m => m.version = "2.2"));
-            Assert.Equal("Invalid path", Message(TestEnv.Sign, m => m.files[1].path = "A.BIN"));
-            Assert.Equal("Invalid path", Message(TestEnv.Sign, m => m.files[1].path = Core.PendingUpdateFile));
-            Assert.Equal("Invalid file", Message(TestEnv.Sign, m => m.files[1].sha256 = new string('B', 64)));
+            Assert.Equal("Invalid signature", Message(m => m.files[0].size = 4));
+            Assert.Equal("Invalid signature", Message(m => m.files[1].sha256 = new string('c', 64)));
+            Assert.Equal("Invalid signature", Message(m => m.version = "2.2"));
+            Assert.Equal("Invalid path", Message(m => m.files[1].path = "A.BIN"));
+            Assert.Equal("Invalid path", Message(m => m.files[1].path = Core.PendingUpdateFile));
+            Assert.Equal("Invalid file", Message(m => m.files[1].sha256 = new string('B', 64)));
             Assert.Equal("Invalid signature", Assert.Throws<IOException>(() => Core.ParseManifest(TestEnv.Sign(Sample()), "/oyun", Core.UpdateKey)).Message);
         }
 
