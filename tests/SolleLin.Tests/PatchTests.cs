@@ -96,7 +96,7 @@ namespace SolleLin.Tests
         [Fact]
         public void UpdateCommandLogsTheResultAndExitsWithIt()
         {
-            string empty = TestEnv.NewFolder(), log = Path.Combine(root, "..", Path.GetFileName(root) + ".log");
+            string empty = TestEnv.NewFolder(), log = Path.Combine(TestEnv.NewFolder(), "guncelleme.log");
             using (new PatchServer(release))
             {
                 Assert.True(TestEnv.Install(root, TestEnv.ServedManifest(root), CancellationToken.None));

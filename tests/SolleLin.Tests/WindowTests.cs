@@ -56,9 +56,9 @@ namespace SolleLin.Tests
             Assert.True(On(condition), On(() => Field<Label>("status").Text));
         }
 
-        static object Raise(Control control, string method, EventArgs e)
+        static void Raise(Control control, string method, EventArgs e)
         {
-            return control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { e });
+            control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { e });
         }
 
         [Fact]
