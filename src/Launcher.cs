@@ -246,8 +246,9 @@ public sealed class Launcher : Form {
         maximize.SkinImage = maximized ? restoreArt : maximizeArt;
     }
     private void ToggleMaximize() {
-        // Keep the taskbar visible while maximized.
-        MaximizedBounds = Screen.FromControl(this).WorkingArea;
+        // Keep the taskbar visible while maximized. Windows reads the position relative to the monitor.
+        Screen screen = Screen.FromControl(this);
+        MaximizedBounds = new Rectangle(screen.WorkingArea.Location - (Size)screen.Bounds.Location, screen.WorkingArea.Size);
         WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized;
         UpdateCaptionState();
     }
@@ -285,8 +286,11 @@ public sealed class Launcher : Form {
                 SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0004 | 0x0010 | 0x0020);
             }
             // Updated only while the window is normal, so maximizing uses the working area of the
-            // monitor the window was on.
-            if (WindowState == FormWindowState.Normal) MaximizedBounds = Screen.FromControl(this).WorkingArea;
+            // monitor the window was on, relative to that monitor.
+            if (WindowState == FormWindowState.Normal) {
+                Screen screen = Screen.FromControl(this);
+                MaximizedBounds = new Rectangle(screen.WorkingArea.Location - (Size)screen.Bounds.Location, screen.WorkingArea.Size);
+            }
         } finally { applyingFrame = false; }
     }
     protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); EnsureCustomFrame(); }
@@ -645,7 +649,7 @@ public sealed class Launcher : Form {
             Font = new Font("Segoe UI",10F), FormBorderStyle = FormBorderStyle.FixedDialog,
             StartPosition = FormStartPosition.CenterParent, MaximizeBox = false, MinimizeBox = false,
             AutoScaleDimensions = new SizeF(96,96), AutoScaleMode = AutoScaleMode.Dpi };
-        using (d) {
+        using (d.Font) using (d) {
         Action<string,int,int> label = (text,x,y)=>d.Controls.Add(new Label {Text=text,Location=new Point(x,y),Size=new Size(270,24),ForeColor=Color.FromArgb(190,195,204)});
         TextBox folder = new TextBox { Text = prefs.GameDir, Location = new Point(24,52), Size = new Size(432,27) };
         Button browse = new Button { Text = "…", Location = new Point(466,51), Size = new Size(84,29) };
