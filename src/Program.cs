@@ -62,7 +62,7 @@ public class AccentButton:Button{
   // Disabled overrides pressed, and pressed overrides hover. Only RGB is scaled; alpha is
   // unchanged.
   float b=!Enabled?.48f:pressed?.86f:hovered?1.12f:1;
-  using(var attroStart=new ImageAttributes()){var m=new ColorMatrix();m.Matrix00=m.Matrix11=m.Matrix22=b;attroStart.SetColorMatrix(m);e.Graphics.DrawImage(skin,ClientRectangle,0,0,skin.Width,skin.Height,GraphicsUnit.Pixel,attroStart);}
+  using(var attributes=new ImageAttributes()){var m=new ColorMatrix();m.Matrix00=m.Matrix11=m.Matrix22=b;attributes.SetColorMatrix(m);e.Graphics.DrawImage(skin,ClientRectangle,0,0,skin.Width,skin.Height,GraphicsUnit.Pixel,attributes);}
   // For example, Width 200, TextStart .25 and TextEnd 1 give x=52 and width=146. Math.Max keeps
   // the size at least 1 on tiny buttons.
   var labelBounds=new Rectangle((int)(Width*TextStart)+2,2,Math.Max(1,(int)(Width*(TextEnd-TextStart))-4),Math.Max(1,Height-4));
