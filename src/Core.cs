@@ -843,17 +843,17 @@ namespace SolleLin
             // An unusable screen size leaves the text unchanged.
             if (screenWidth < 640 || screenWidth > 7680 || screenHeight < 480 || screenHeight > 4320) return text;
             // Kullanıcı pencere modunu (display_mode=0) seçtiyse ayar olduğu gibi bırakılır.
-            bool found = false, fullscreen = false;
+            bool found = false, windowed = false;
             foreach (string line in text.Replace("\r\n", "\n").Split('\n'))
             {
                 int index = line.IndexOf('=');
                 if (index <= 0 || line.Substring(0, index).Trim() != "display_mode") continue;
                 found = true;
-                fullscreen = line.Substring(index + 1).Trim() == "0";
+                windowed = line.Substring(index + 1).Trim() == "0";
             }
             // When the last display_mode line is "0", the text is returned unchanged. Otherwise it
             // is rewritten as fullscreen at the screen size.
-            if (found && fullscreen) return text;
+            if (found && windowed) return text;
             return EditIni(text, new Preferences { Fullscreen = true, Width = screenWidth, Height = screenHeight });
         }
 
