@@ -550,7 +550,7 @@ public sealed class Launcher : Form {
                     Rectangle b = Screen.FromControl(this).Bounds;
                     Core.PrepareDisplay(prefs.GameDir, b.Width, b.Height);
                 } catch {}
-                string exe = Path.Combine(prefs.GameDir, "FireshotX64.exe");
+                string exe = Path.Combine(prefs.GameDir, Core.GameExe);
                 string logFile = Core.NewLogFile();
                 var startupInfo = new ProcessStartInfo {
                     FileName = exe, WorkingDirectory = prefs.GameDir,
