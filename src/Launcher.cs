@@ -458,7 +458,7 @@ public sealed class Launcher : Form {
             // The form may have closed during the check.
             if (stopping || IsDisposed || lifetimeToken.IsCancellationRequested) return;
             // Never block startup or shutdown on the news server.
-            string loaded = await Task.Run(new Func<string>(LoadNews));
+            string loaded = await Task.Run(LoadNews);
             // Also checked after the news load, since the form may close while it runs.
             if (stopping || IsDisposed) return; news = loaded;
             newsText.Text = news; newsText.Visible = !string.IsNullOrWhiteSpace(news);
@@ -557,7 +557,6 @@ public sealed class Launcher : Form {
                     Arguments = Core.Arguments(prefs.GameDir, account, password, logFile),
                     UseShellExecute = false
                 };
-                Action wait = null;
                 using (var child = Process.Start(startupInfo)) {
                     try {
                         // Once the process has started, the start info no longer keeps the account
@@ -567,7 +566,7 @@ public sealed class Launcher : Form {
                         pass.Clear(); password = null;
                         // The launcher hides while the game runs. The exit is polled every 500 ms
                         // so that closing the form or cancelling ends the wait.
-                        SetStatus("launched"); Hide(); await Task.Run(wait = () => { while (!child.WaitForExit(500)) token.ThrowIfCancellationRequested(); });
+                        SetStatus("launched"); Hide(); await Task.Run(() => { while (!child.WaitForExit(500)) token.ThrowIfCancellationRequested(); });
                         if (!IsDisposed && !token.IsCancellationRequested) {
                             if (child.ExitCode != 0) status.Text = T("Oyun kapandı. Çıkış kodu: ", "Game exited. Exit code: ") + child.ExitCode;
                             else SetStatus("ready");
