@@ -638,8 +638,8 @@ public sealed class Launcher : Form {
         p.Width = compatible[0].Width; p.Height = compatible[0].Height;
     }
 
-    private Boolean MatchesSavedResolution(Size r) { return r.Width == prefs.Width && r.Height == prefs.Height; }
-        private String LoadNews() { return Core.News(lifetimeToken); }
+    private bool MatchesSavedResolution(Size r) { return r.Width == prefs.Width && r.Height == prefs.Height; }
+    private string LoadNews() { return Core.News(lifetimeToken); }
     private async void EditSettings() {
         if (preview) return;
         Core.ReadGameOptions(prefs);
