@@ -337,7 +337,7 @@ namespace SolleLin
                     IAsyncResult result = client.BeginConnect(Address, port, null, null);
                     using (WaitHandle handle = result.AsyncWaitHandle)
                     {
-                        int index = WaitHandle.WaitAny(new[] { result.AsyncWaitHandle, token.WaitHandle }, milliseconds);
+                        int index = WaitHandle.WaitAny(new[] { handle, token.WaitHandle }, milliseconds);
                         if (index != 0) return false;
                         client.EndConnect(result);
                         return client.Connected;
