@@ -508,11 +508,10 @@ public sealed class Launcher : Form {
         // succeeds.
         if (!registrationOnly) patchReady = false;
         busy = true;
-        CancellationToken token; CancellationTokenSource cts;
         // Linked to the form's lifetime, so closing the form also cancels the update or the wait
         // on the game.
-        cts = CancellationTokenSource.CreateLinkedTokenSource(lifetimeToken);
-        operation = cts; token = cts.Token;
+        CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(lifetimeToken);
+        operation = cts; CancellationToken token = cts.Token;
         play.Enabled = settings.Enabled = update.Enabled = register.Enabled = user.Enabled = pass.Enabled = false;
         cancel.Visible = true;
         progress.Visible = !registrationOnly;
