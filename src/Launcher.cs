@@ -380,11 +380,11 @@ public sealed class Launcher : Form {
             int h = HeaderHeight;
             // Caption buttons are laid out in pixels from HeaderHeight, not scaled, so they stay
             // square and pinned to the right edge.
-            close.SetBounds(ClientSize.Width - h, 0, h, HeaderHeight);
-            maximize.SetBounds(ClientSize.Width - 2 * h, 0, h, HeaderHeight);
-            minimize.SetBounds(ClientSize.Width - 3 * h, 0, h, HeaderHeight);
-            headerIcon.SetBounds(10, 4, HeaderHeight - 8, HeaderHeight - 8);
-            headerBrand.SetBounds(HeaderHeight + 12, 0, 190, HeaderHeight);
+            close.SetBounds(ClientSize.Width - h, 0, h, h);
+            maximize.SetBounds(ClientSize.Width - 2 * h, 0, h, h);
+            minimize.SetBounds(ClientSize.Width - 3 * h, 0, h, h);
+            headerIcon.SetBounds(10, 4, h - 8, h - 8);
+            headerBrand.SetBounds(h + 12, 0, 190, h);
             Place(loginTitle, 604, 143, 276, 34); Place(hint, 604, 179, 276, 26);
             Place(userLabel, 604, 222, 276, 18); Place(userBox, 604, 244, 276, 39);
             Place(passLabel, 604, 300, 276, 18); Place(passBox, 604, 322, 276, 39);
