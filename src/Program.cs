@@ -40,13 +40,13 @@ static class Program{
  }
 }
 public class AccentButton:Button{
- bool primary,hovered,pressed;System.Drawing.Image skin;
+ bool primary,hovered,pressed;Image skin;
  public float TextStart=0,TextEnd=1;
  public bool OwnsSkinImage=true;public bool RenderText=true;
  /// <summary>
  /// Reassigning the same image doesn't dispose it.
  /// </summary>
- public System.Drawing.Image SkinImage{get{return skin;}set{if(!ReferenceEquals(skin,value)){if(skin!=null&&OwnsSkinImage)skin.Dispose();skin=value;Invalidate();}}}
+ public Image SkinImage{get{return skin;}set{if(!ReferenceEquals(skin,value)){if(skin!=null&&OwnsSkinImage)skin.Dispose();skin=value;Invalidate();}}}
  public bool Primary{get{return primary;}set{primary=value;BackColor=value?Color.FromArgb(190,48,23):Color.FromArgb(28,29,32);}}
  public AccentButton(){FlatStyle=FlatStyle.Flat;FlatAppearance.BorderSize=1;FlatAppearance.BorderColor=Color.FromArgb(90,78,68);FlatAppearance.MouseOverBackColor=Color.FromArgb(123,50,31);Cursor=Cursors.Hand;ForeColor=Color.White;BackColor=Color.FromArgb(28,29,32);UseVisualStyleBackColor=false;}
  protected override void OnMouseEnter(EventArgs e){hovered=true;Invalidate();base.OnMouseEnter(e);}
@@ -54,8 +54,8 @@ public class AccentButton:Button{
  /// Pressed is cleared here so the button doesn't stay dimmed when released outside it.
  /// </summary>
  protected override void OnMouseLeave(EventArgs e){hovered=pressed=false;Invalidate();base.OnMouseLeave(e);}
- protected override void OnMouseDown(System.Windows.Forms.MouseEventArgs e){pressed=e.Button==MouseButtons.Left;Invalidate();base.OnMouseDown(e);}
- protected override void OnMouseUp(System.Windows.Forms.MouseEventArgs e){pressed=false;Invalidate();base.OnMouseUp(e);}
+ protected override void OnMouseDown(MouseEventArgs e){pressed=e.Button==MouseButtons.Left;Invalidate();base.OnMouseDown(e);}
+ protected override void OnMouseUp(MouseEventArgs e){pressed=false;Invalidate();base.OnMouseUp(e);}
  protected override void OnEnabledChanged(EventArgs e){Invalidate();base.OnEnabledChanged(e);}
  protected override void OnPaint(PaintEventArgs e){
   if(skin==null){base.OnPaint(e);return;}
